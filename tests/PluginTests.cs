@@ -207,6 +207,48 @@ namespace ItemTweaker.Tests
             Assert.Equal(60.0f, cup);
         }
 
+        [Theory]
+        [InlineData(1, 0.2f)]
+        [InlineData(0, 0.1f)]
+        public void PerStackValue_CountsInPlay(int growthType, float expected)
+        {
+            StartWithEditedConfig(items =>
+            {
+                Item(items, "LuckyClover")["growthType"] = growthType;
+                Modifier(items, "LuckyClover")["other"] = 0.05;
+            });
+
+            CharItemManager player = new CharItemManager();
+            for (int i = 0; i < 3; i++)
+            {
+                player.AddItem(ItemID.LuckyClover);
+            }
+
+            Assert.Equal(expected, player.GetFirstLevelModificationParam(ItemID.LuckyClover, ItemParamModificationType.CritChance), 5);
+        }
+
+        [Fact]
+        public void ThunderRing_RestartsWithCurrentRadius_WhenItsStackChanges()
+        {
+            StartWithEditedConfig(items =>
+            {
+                Item(items, "ThunderRing")["growthType"] = 1;
+                Modifier(items, "ThunderRing")["other"] = 2;
+            });
+
+            CharItemManager player = new CharItemManager();
+            ThunderRingController thunderRing = new ThunderRingController(player);
+            player.AddItem(ItemID.ThunderRing);
+            int loopStarts = thunderRing.ThunderLoopStarts;
+
+            player.AddItem(ItemID.ThunderRing);
+            Assert.True(thunderRing.ThunderLoopStarts > loopStarts);
+            Assert.Equal(8.0f, thunderRing.ThunderFindRadius);
+
+            player.RemoveItem(ItemID.ThunderRing);
+            Assert.Equal(6.0f, thunderRing.ThunderFindRadius);
+        }
+
         [Fact]
         public void Tooltip_ShowsChangedPerStackValue_AndKeepsGameTextOtherwise()
         {
@@ -222,6 +264,26 @@ namespace ItemTweaker.Tests
             Assert.Equal("30 <color=#9BEA6A>(+5 per stack)</color>", Tooltip(player, ItemID.BerserkerMask));
             Assert.Equal("20", Tooltip(player, ItemID.IronHeart));
             Assert.Equal("6", Tooltip(player, ItemID.ThunderRing));
+        }
+
+        [Fact]
+        public void Tooltip_ShowsLogarithmicGrowthAsAverageStepOverStacks()
+        {
+            StartWithEditedConfig(items =>
+            {
+                Item(items, "LuckyClover")["growthType"] = 2;
+                Modifier(items, "LuckyClover")["other"] = 0.05;
+                Modifier(items, "LuckyClover")["logGrowthCup"] = 0.5;
+            });
+
+            CharItemManager player = new CharItemManager();
+            for (int i = 0; i < 3; i++)
+            {
+                player.AddItem(ItemID.LuckyClover);
+            }
+
+            // 0.1 + 0.05 * ln 3 over 3 stacks: (0.1549 - 0.1) / 2 per extra stack.
+            Assert.Equal("15.49% <color=#9BEA6A>(+2.75% per stack)</color>", Tooltip(player, ItemID.LuckyClover));
         }
 
         [Fact]
