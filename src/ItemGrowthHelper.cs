@@ -35,9 +35,14 @@ namespace ItemTweakerMod
         {
             ItemsInfoProvider provider = DatabaseInfoProvider.Items;
             float cup = 0.0f;
-            if (provider == null || provider.TryGetLogGrowthCup(modificationType, ref cup))
+            if (provider == null)
             {
-                return provider != null;
+                return false;
+            }
+
+            if (provider.TryGetLogGrowthCup(modificationType, ref cup))
+            {
+                return true;
             }
 
             Dictionary<ItemParamModificationType, float> cups = GetProviderTable<Dictionary<ItemParamModificationType, float>>("_logGrowthCups");

@@ -95,6 +95,17 @@ namespace ItemTweaker.Tests
             return ItemAPI.Instance.GetItemById(id);
         }
 
+        static CharItemManager PlayerWith(ItemID id, int stacks)
+        {
+            CharItemManager player = new CharItemManager();
+            for (int i = 0; i < stacks; i++)
+            {
+                player.AddItem(id);
+            }
+
+            return player;
+        }
+
         static string Tooltip(CharItemManager player, ItemID id)
         {
             ItemsDatabaseController.ItemDatabaseInfo item = GameItem(id);
@@ -218,11 +229,7 @@ namespace ItemTweaker.Tests
                 Modifier(items, "LuckyClover")["other"] = 0.05;
             });
 
-            CharItemManager player = new CharItemManager();
-            for (int i = 0; i < 3; i++)
-            {
-                player.AddItem(ItemID.LuckyClover);
-            }
+            CharItemManager player = PlayerWith(ItemID.LuckyClover, 3);
 
             Assert.Equal(expected, player.GetFirstLevelModificationParam(ItemID.LuckyClover, ItemParamModificationType.CritChance), 5);
         }
@@ -276,11 +283,7 @@ namespace ItemTweaker.Tests
                 Modifier(items, "LuckyClover")["logGrowthCup"] = 0.5;
             });
 
-            CharItemManager player = new CharItemManager();
-            for (int i = 0; i < 3; i++)
-            {
-                player.AddItem(ItemID.LuckyClover);
-            }
+            CharItemManager player = PlayerWith(ItemID.LuckyClover, 3);
 
             // 0.1 + 0.05 * ln 3 over 3 stacks: (0.1549 - 0.1) / 2 per extra stack.
             Assert.Equal("15.49% <color=#9BEA6A>(+2.75% per stack)</color>", Tooltip(player, ItemID.LuckyClover));
